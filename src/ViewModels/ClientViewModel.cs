@@ -1,6 +1,5 @@
 using System;
-using Astra.Desktop.Models;
-using Renbelia.Core;
+using Chiron.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

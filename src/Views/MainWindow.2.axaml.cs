@@ -7,6 +7,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Media.Imaging;
@@ -23,11 +24,6 @@ public partial class MainWindow : Window
     /// </summary>
     private static readonly FontFamily MonoFont = new("Cascadia Mono,Consolas,monospace");
 
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the whole visual tree in code. The window draws into its own title area, so the
     /// caption hint of 46 must match the first row of the root grid ("46,*,Auto"). The empty Title
@@ -36,6 +32,8 @@ public partial class MainWindow : Window
     /// </summary>
     private void InitializeComponent()
     {
+        // MainWindow.axaml holds the styles, the DataContext and the item templates.
+        AvaloniaXamlLoader.Load(this);
         Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Astra/Assets/astra.ico")));
         Title = "";
         Width = 1000;
@@ -224,13 +222,13 @@ public partial class MainWindow : Window
                     {
                         new TextBlock
                         {
-                            // Both readouts sit in column 0 and are bound to HasConnectionCode and
+                            // Both readouts sit in column 0 and are bound to HasSessionCode and
                             // its negation, so exactly one of the code and the dash shows. The
                             // "New code" button and the two hints follow the same flag.
                             [Grid.ColumnProperty] = 0,
                             Classes = { "readout-code" },
-                            [!TextBlock.TextProperty] = new Binding("ConnectionCode"),
-                            [!IsVisibleProperty] = new Binding("HasConnectionCode"),
+                            [!TextBlock.TextProperty] = new Binding("SessionCodeDisplay"),
+                            [!IsVisibleProperty] = new Binding("HasSessionCode"),
                             VerticalAlignment = VerticalAlignment.Center,
                         },
                         new TextBlock
@@ -238,7 +236,7 @@ public partial class MainWindow : Window
                             [Grid.ColumnProperty] = 0,
                             Classes = { "readout-empty" },
                             Text = "—",
-                            [!IsVisibleProperty] = new Binding("!HasConnectionCode"),
+                            [!IsVisibleProperty] = new Binding("!HasSessionCode"),
                             VerticalAlignment = VerticalAlignment.Center,
                         },
                         new Button
@@ -247,7 +245,7 @@ public partial class MainWindow : Window
                             Classes = { "mini" },
                             Content = "New code",
                             VerticalAlignment = VerticalAlignment.Center,
-                            [!IsVisibleProperty] = new Binding("HasConnectionCode"),
+                            [!IsVisibleProperty] = new Binding("HasSessionCode"),
                             [!Button.CommandProperty] = new Binding("NewCodeCommand"),
                         },
                     },
@@ -256,14 +254,14 @@ public partial class MainWindow : Window
                 {
                     Classes = { "hint" },
                     Margin = new Thickness(0, 4, 0, 0),
-                    [!IsVisibleProperty] = new Binding("HasConnectionCode"),
+                    [!IsVisibleProperty] = new Binding("HasSessionCode"),
                     Text = "Read both to whoever is connecting. A new code retires this one; links already open keep working.",
                 },
                 new TextBlock
                 {
                     Classes = { "hint" },
                     Margin = new Thickness(0, 4, 0, 0),
-                    [!IsVisibleProperty] = new Binding("!HasConnectionCode"),
+                    [!IsVisibleProperty] = new Binding("!HasSessionCode"),
                     Text = "A code appears once this machine starts sharing.",
                 },
             },
@@ -311,11 +309,11 @@ public partial class MainWindow : Window
                     {
                         new CheckBox
                         {
-                            // The port is bound as text, so what the user types reaches the view
-                            // model unparsed.
+                            // The port box is bound to the view model's int Port, so only text
+                            // that parses as a number reaches it.
                             [Grid.ColumnProperty] = 0,
                             Content = "Reachable over the network",
-                            [!ToggleButton.IsCheckedProperty] = new Binding("AllowNetwork"),
+                            [!ToggleButton.IsCheckedProperty] = new Binding("ShareOnNetwork"),
                             [!IsEnabledProperty] = new Binding("!IsSharing"),
                             Foreground = Resource<IBrush>("TextMid"),
                         },
@@ -336,7 +334,7 @@ public partial class MainWindow : Window
                                 },
                                 new TextBox
                                 {
-                                    [!TextBox.TextProperty] = new Binding("PortText"),
+                                    [!TextBox.TextProperty] = new Binding("Port"),
                                     Width = 76,
                                     FontSize = 12,
                                     [!IsEnabledProperty] = new Binding("!IsSharing"),
@@ -369,10 +367,10 @@ public partial class MainWindow : Window
             },
         };
 
-        // The dot always carries "dot" and gains "good" only while HasClients is true, which
+        // The dot always carries "dot" and gains "good" only while HasIncoming is true, which
         // switches its style without a second element.
         var clientDot = new Border { Classes = { "dot" }, VerticalAlignment = VerticalAlignment.Center };
-        clientDot.BindClass("good", new Binding("HasClients"), null!);
+        clientDot.BindClass("good", new Binding("HasIncoming"), null!);
 
         var actions = new StackPanel
         {
@@ -424,7 +422,7 @@ public partial class MainWindow : Window
                                     clientDot,
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("ClientsText"),
+                                        [!TextBlock.TextProperty] = new Binding("IncomingText"),
                                         FontSize = 12,
                                         Foreground = Resource<IBrush>("TextMid"),
                                         VerticalAlignment = VerticalAlignment.Center,
@@ -504,7 +502,7 @@ public partial class MainWindow : Window
                         new TextBlock { Classes = { "readout-label" }, Text = "MACHINE ID OR ADDRESS" },
                         new TextBox
                         {
-                            [!TextBox.TextProperty] = new Binding("RemoteAddress"),
+                            [!TextBox.TextProperty] = new Binding("RemoteTarget"),
                             PlaceholderText = "HD-7K4M-2QX9  or  192.168.1.40",
                             FontFamily = MonoFont,
                         },
@@ -654,7 +652,7 @@ public partial class MainWindow : Window
                         VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                         Content = new ItemsControl
                         {
-                            [!ItemsControl.ItemsSourceProperty] = new Binding("ActivityLog"),
+                            [!ItemsControl.ItemsSourceProperty] = new Binding("Activity"),
                             ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildActivityLine()),
                         },
                     },
@@ -662,6 +660,14 @@ public partial class MainWindow : Window
             },
         };
     }
+
+    // The XAML's templates, found by key: LogTemplate for a picker row, RowTemplate for a link
+    // row, LineTemplate for an activity line.
+    private Control? BuildAdapterItem() => Resource<IDataTemplate>("LogTemplate")?.Build(null);
+
+    private Control? BuildLinkRow() => Resource<IDataTemplate>("RowTemplate")?.Build(null);
+
+    private Control? BuildActivityLine() => Resource<IDataTemplate>("LineTemplate")?.Build(null);
 
     /// <summary>
     /// This is an instance method because Resource looks the key up on this window first. An
