@@ -56,11 +56,12 @@ public class WindowTests
         vm.RemoteCode = sharer.SessionCode;
         vm.ConnectCommand.Execute(null);
         await TestApp.Until(() => sharer.IncomingCount == 1);
+        var logged = File.Exists(AppLogger.LogPath) ? File.ReadLines(AppLogger.LogPath).Count() : 0;
 
         window.Close();
 
         await TestApp.Until(() => sharer.IncomingCount == 0);
-        Assert.EndsWith("[ASTRA] Main window closing.", File.ReadLines(AppLogger.LogPath).Last());
+        Assert.EndsWith("[ASTRA] Main window closing.", Assert.Single(File.ReadLines(AppLogger.LogPath).Skip(logged)));
         sharer.Shutdown();
     }
 }
