@@ -276,8 +276,14 @@ public sealed class AstraPeer : IDisposable
     public void Dispose()
     {
         StopSharing();
-        foreach (var link in ActiveLinks)
-            Disconnect(link.MachineId);
+        ActiveLink[] links;
+        lock (_links)
+        {
+            links = _links.ToArray();
+            _links.Clear();
+        }
+        foreach (var link in links)
+            link.Link.Dispose();
     }
 }
 
@@ -306,9 +312,11 @@ public sealed class AstraClient(string host, int port, string machineId, string 
         wire.TrySend($"HELLO {AstraPeerIdentity.Bare(code)} {protocol} {options.BaudKbps} {options.Channel}");
         var reply = wire.Receive() ?? "NO The other machine closed the connection.";
         var ok = reply.Split(' ', 3);
-        var reason = ok[0] != "OK" || ok.Length < 3 ? (reply.StartsWith("NO ") ? reply[3..] : "The other machine did not answer.")
-            : machineId.Length > 0 && AstraPeerIdentity.ParseId(machineId) != AstraPeerIdentity.ParseId(ok[1]) ? $"{host} is {ok[1]}, not {machineId}."
-            : null;
+        string? reason = null;
+        if (ok[0] != "OK" || ok.Length < 3)
+            reason = reply.StartsWith("NO ") ? reply[3..] : "The other machine did not answer.";
+        else if (machineId.Length > 0 && AstraPeerIdentity.ParseId(machineId) != AstraPeerIdentity.ParseId(ok[1]))
+            reason = $"{host} is {ok[1]}, not {machineId}.";
         if (reason is not null)
         {
             wire.Dispose();

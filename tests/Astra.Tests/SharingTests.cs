@@ -17,7 +17,7 @@ public class SharingTests
         return port;
     }
 
-    private static MainViewModel Sharing(bool network = false)
+    internal static MainViewModel Sharing(bool network = false)
     {
         var vm = new MainViewModel { Port = FreePort(), ShareOnNetwork = network };
         vm.ToggleSharingCommand.Execute(null);
@@ -25,9 +25,9 @@ public class SharingTests
         return vm;
     }
 
-    private static void Connect(MainViewModel vm, string code)
+    internal static void Connect(MainViewModel vm, int port, string code)
     {
-        vm.RemoteTarget = $"127.0.0.1:{vm.Port}";
+        vm.RemoteTarget = $"127.0.0.1:{port}";
         vm.RemoteCode = code;
         vm.ConnectCommand.Execute(null);
     }
@@ -39,7 +39,7 @@ public class SharingTests
         Assert.Matches("^[0-9A-Z]{4}  [0-9A-Z]{4}$", vm.SessionCodeDisplay);
         Assert.Equal("Sharing Simulated vehicle with this machine only", vm.StatusText);
 
-        Connect(vm, vm.SessionCode[..4].ToLowerInvariant() + " " + vm.SessionCode[4..].ToLowerInvariant());
+        Connect(vm, vm.Port, vm.SessionCode[..4].ToLowerInvariant() + " " + vm.SessionCode[4..].ToLowerInvariant());
 
         Assert.Equal("", vm.ConnectError);
         var row = Assert.Single(vm.Links);
@@ -63,26 +63,24 @@ public class SharingTests
     {
         var vm = Sharing();
         var first = vm.SessionCode;
-        Connect(vm, first);
+        Connect(vm, vm.Port, first);
         var open = Assert.Single(vm.Links);
 
-        Connect(vm, "WRONG123");
+        Connect(vm, vm.Port, "WRONG123");
         Assert.Contains("not valid", vm.ConnectError);
         vm.NewCodeCommand.Execute(null);
         Assert.NotEqual(first, vm.SessionCode);
-        Connect(vm, first);
+        Connect(vm, vm.Port, first);
         Assert.Contains("not valid", vm.ConnectError);
         Assert.Same(open, Assert.Single(vm.Links));
 
-        vm.RemoteTarget = $"127.0.0.1:{FreePort()}";
-        vm.RemoteCode = vm.SessionCode;
-        vm.ConnectCommand.Execute(null);
+        Connect(vm, FreePort(), vm.SessionCode);
         Assert.Contains("Nothing is listening", vm.ConnectError);
 
-        Connect(vm, vm.SessionCode);
-        Connect(vm, vm.SessionCode);
+        Connect(vm, vm.Port, vm.SessionCode);
+        Connect(vm, vm.Port, vm.SessionCode);
         Assert.Equal("3 / 3", vm.LinkCountText);
-        Connect(vm, vm.SessionCode);
+        Connect(vm, vm.Port, vm.SessionCode);
         Assert.Contains("Drop one first", vm.ConnectError);
         Assert.Equal(3, vm.Links.Count);
         await TestApp.Until(() => vm.IncomingCount == 3);
@@ -95,7 +93,7 @@ public class SharingTests
     {
         var vm = Sharing(network: true);
         Assert.Equal("Sharing Simulated vehicle on the network", vm.StatusText);
-        Connect(vm, vm.SessionCode);
+        Connect(vm, vm.Port, vm.SessionCode);
         Assert.Single(vm.Links);
 
         vm.ToggleSharingCommand.Execute(null);
@@ -105,7 +103,7 @@ public class SharingTests
         Assert.Equal(0, vm.IncomingCount);
         await TestApp.Until(() => vm.Links.Count == 0);
         Assert.Contains(vm.Activity, line => line.EndsWith($"Link to 127.0.0.1:{vm.Port} dropped."));
-        Connect(vm, "ABCD1234");
+        Connect(vm, vm.Port, "ABCD1234");
         Assert.Contains("Nothing is listening", vm.ConnectError);
         vm.Shutdown();
     }

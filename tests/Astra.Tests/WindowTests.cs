@@ -47,14 +47,11 @@ public class WindowTests
     [AvaloniaFact]
     public async Task Closing_drops_every_link_and_is_logged()
     {
-        var sharer = new MainViewModel { Port = SharingTests.FreePort() };
-        sharer.ToggleSharingCommand.Execute(null);
+        var sharer = SharingTests.Sharing();
         var window = new MainWindow();
         window.Show();
         var vm = (MainViewModel)window.DataContext!;
-        vm.RemoteTarget = $"127.0.0.1:{sharer.Port}";
-        vm.RemoteCode = sharer.SessionCode;
-        vm.ConnectCommand.Execute(null);
+        SharingTests.Connect(vm, sharer.Port, sharer.SessionCode);
         await TestApp.Until(() => sharer.IncomingCount == 1);
         var logged = File.Exists(AppLogger.LogPath) ? File.ReadLines(AppLogger.LogPath).Count() : 0;
 
