@@ -171,10 +171,12 @@ public sealed partial class MainViewModel : ObservableObject
             () =>
             {
                 // Each open writes a fresh 30-minute synthetic trace under a unique name, so
-                // concurrent opens never share a file; the replay loops it.
+                // concurrent opens never share a file; the replay reads it whole, loops it, and the
+                // file is deleted once read.
                 var path = Path.Combine(Path.GetTempPath(), $"astra-demo-{Guid.NewGuid():N}.abt");
                 SyntheticTrace.Write(path, new SyntheticJ1939Bus(), TimeSpan.FromMinutes(30));
-                return new ReplayLink(path, loop: true);
+                try { return new ReplayLink(path, loop: true); }
+                finally { File.Delete(path); }
             }));
 
         // A previous selection is kept; only an empty selection falls to the first entry.

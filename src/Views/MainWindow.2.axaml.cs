@@ -34,7 +34,8 @@ public partial class MainWindow : Window
     {
         // MainWindow.axaml holds the styles, the DataContext and the item templates.
         AvaloniaXamlLoader.Load(this);
-        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Astra/Assets/astra.ico")));
+        using (var icon = AssetLoader.Open(new Uri("avares://Astra/Assets/astra.ico")))
+            Icon = new WindowIcon(icon);
         Title = "";
         Width = 1000;
         Height = 648;
@@ -68,6 +69,7 @@ public partial class MainWindow : Window
             MaxWidth = 340,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
+        using var mark = AssetLoader.Open(new Uri("avares://Astra/Assets/astra-mark.png"));
 
         // The right margin of 196 keeps the status text clear of the system caption buttons, which
         // draw over the extended client area. The star middle column pushes the status into the
@@ -91,7 +93,7 @@ public partial class MainWindow : Window
                         {
                             // The bitmap is decoded once per window, because the title bar is
                             // built only in the constructor.
-                            Source = new Bitmap(AssetLoader.Open(new Uri("avares://Astra/Assets/astra-mark.png"))),
+                            Source = new Bitmap(mark),
                             Width = 24,
                             Height = 24,
                             VerticalAlignment = VerticalAlignment.Center,
