@@ -663,13 +663,12 @@ public partial class MainWindow : Window
         };
     }
 
-    // The XAML's templates, found by key: LogTemplate for a picker row, RowTemplate for a link
-    // row, LineTemplate for an activity line.
-    private Control? BuildAdapterItem() => Resource<IDataTemplate>("LogTemplate")?.Build(null);
+    // The XAML's templates, found by key.
+    private Control? BuildAdapterItem() => Resource<IDataTemplate>("AdapterTemplate")?.Build(null);
 
-    private Control? BuildLinkRow() => Resource<IDataTemplate>("RowTemplate")?.Build(null);
+    private Control? BuildLinkRow() => Resource<IDataTemplate>("LinkRowTemplate")?.Build(null);
 
-    private Control? BuildActivityLine() => Resource<IDataTemplate>("LineTemplate")?.Build(null);
+    private Control? BuildActivityLine() => Resource<IDataTemplate>("ActivityLineTemplate")?.Build(null);
 
     /// <summary>
     /// This is an instance method because Resource looks the key up on this window first. An
