@@ -148,14 +148,12 @@ public sealed partial class MainViewModel : ObservableObject
                 if (device is null || adapter.DllPath is null || !adapter.Has64BitDll)
                     continue;                                // nothing a 64-bit process can drive
 
-                // The factory runs later, when the adapter is opened, so it captures this
-                // iteration's adapter and device.
-                var captured = adapter;
-                var capturedDevice = device;
+                // The factory runs later, when the adapter is opened, with this iteration's
+                // adapter and device.
                 Adapters.Add(new ShareableAdapter(
                     adapter.VendorName,
                     $"{device.Description} — RP1210{adapter.RpVersion}",
-                    () => new Rp1210Link(captured, capturedDevice)));
+                    () => new Rp1210Link(adapter, device)));
             }
         }
         catch (Exception ex)

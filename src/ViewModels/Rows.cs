@@ -23,8 +23,7 @@ namespace Astra.Desktop.ViewModels {
 
         public string RttText {
             get {
-                var rtt = RttMs;
-                if (rtt is not { } ms) return "measuring";
+                if (RttMs is not { } ms) return "measuring";
                 return $"{ms} ms";
             }
         }

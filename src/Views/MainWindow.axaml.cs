@@ -20,8 +20,7 @@ public partial class MainWindow : Window
         // Keep the window chrome reachable so no edge stays hidden behind the taskbar.
         Renbelia.Design.WindowChrome.KeepChromeReachable(this);
         // Any other or missing DataContext skips the wiring, leaving CopyToClipboard unset.
-        var vm = DataContext as MainViewModel;
-        if (vm != null)
+        if (DataContext is MainViewModel vm)
         {
             // Wire the generic clipboard seam. It captures `this` (not Clipboard) so the
             // lookup is evaluated at call time.
