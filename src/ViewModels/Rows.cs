@@ -1,7 +1,6 @@
 using System;
 using Chiron.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 
 namespace Astra.Desktop.ViewModels {
     /// <summary>An interface the adapter could be shared over, one row in the picker.</summary>
