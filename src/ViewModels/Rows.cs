@@ -11,7 +11,7 @@ namespace Astra.Desktop.ViewModels {
         public override string ToString() => Name;
     }
 
-    /// <summary>One signpost as a row: where it is, what carries the link, and how many milliseconds a round trip takes.</summary>
+    /// <summary>One link to another machine as a row: where it is, what carries the link, and how many milliseconds a round trip takes.</summary>
     public sealed partial class LinkRow : ObservableObject {
         public required string MachineId { get; init; }
         public required string Address { get; init; }
